@@ -22,14 +22,13 @@ namespace torrador.Tests
             File.WriteAllText(espeak, "#!/bin/sh\necho \"$*\" >> '" + log + "'\n");
             File.SetUnixFileMode(espeak, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            bool running = true;
+            ManualResetEventSlim stop = new ManualResetEventSlim();
             long busy = 1000, idle = 1000;
             WriteStat(folder, busy, idle);
             Thread writer = new Thread(() =>
             {
-                while (running)
+                while (!stop.Wait(100))
                 {
-                    Thread.Sleep(100);
                     busy += busyTicks;
                     idle += idleTicks;
                     WriteStat(folder, busy, idle);
@@ -60,7 +59,7 @@ namespace torrador.Tests
             }
             process.Kill();
             process.WaitForExit();
-            running = false;
+            stop.Set();
             writer.Join();
             string[] spoken = ReadLog(log);
             Directory.Delete(folder, true);
