@@ -27,7 +27,7 @@ public partial class Accessors
 
         public override bool ToBoolean()
         {
-            return this.first != null;
+            return this.first.ToBoolean();
         }
     }
 

@@ -849,7 +849,7 @@ public partial class ArithmeticEvaluator
         /// </summary>
         public unsafe override void* ToPointer2()
         {
-            return Pointer.Unbox(pointer);
+            return pointer != null ? Pointer.Unbox(pointer) : null;
         }
 
         public override object ConvertTo(Type type, bool unsignedSource)

@@ -30,7 +30,7 @@ public partial class ArithmeticEvaluator
 
         public override bool ToBoolean()
         {
-            return first != null;
+            return first.ToBoolean();
         }
     }
 

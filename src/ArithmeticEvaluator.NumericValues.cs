@@ -49,7 +49,7 @@ public partial class ArithmeticEvaluator
                     // 4294967295) and signed mode sign-extends (-1 stays -1).
                     return unsigned ? (long)(uint)intValue : (long)intValue;
                 case TypeCode.UInt64:
-                    return unsigned ? (uint)intValue : checked((uint)intValue);
+                    return unsigned ? (ulong)(uint)intValue : checked((ulong)intValue);
                 case TypeCode.Double:
                     return unsigned ? (double)(uint)intValue : (double)intValue;
             }

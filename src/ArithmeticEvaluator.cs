@@ -66,7 +66,7 @@ public partial class ArithmeticEvaluator {
                 var left = (x ? d.ToUnsignedValue() : d).ToSingle();
                 var right = (x ? e.ToUnsignedValue() : e).ToSingle();
                 float product = left * right;
-                return new DoubleValue(product);
+                return new SingleValue(product);
             }
             case TypeCode.Double: {
                 var left = (x ? d.ToUnsignedValue() : d).ToDouble();
