@@ -39,7 +39,3 @@ namespace System.Speech.Synthesis
         }
     }
 }
-
-namespace System.Speech.Synthesis.TtsEngine
-{
-}

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Speech.Synthesis;
-using System.Speech.Synthesis.TtsEngine;
-using System.Security.Policy;
 using System.Threading;
 
 namespace torrador
@@ -13,7 +11,7 @@ namespace torrador
 
         static void Main(string[] args)
         {
-            Speak(string.Concat("Monitoring computer now!"), VoiceGender.Female, 2);
+            Speak("Monitoring computer now!", VoiceGender.Female, 2);
 
 
             PerformanceCounter cpuCounter = new PerformanceCounter("Processor information", "% Processor Time", "_Total");
@@ -24,12 +22,12 @@ namespace torrador
             PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
             ramCounter.NextValue();
 
-            PerformanceCounter performanceCounter = new PerformanceCounter("System", "System Up Time");
-            performanceCounter.NextValue();
+            PerformanceCounter upTimeCounter = new PerformanceCounter("System", "System Up Time");
+            upTimeCounter.NextValue();
 
             // A second read is needed; uptime is a value over elapsed time, so the priming call
             // above returns 0.
-            TimeSpan timeSpan = TimeSpan.FromSeconds(performanceCounter.NextValue());
+            TimeSpan timeSpan = TimeSpan.FromSeconds(upTimeCounter.NextValue());
 
             string uptime = string.Format("the current system up time is {0} days {1} hours {2} Minutes {3} seconds",
                 (int)timeSpan.TotalDays,
@@ -38,7 +36,7 @@ namespace torrador
                 timeSpan.Seconds);
 
             Speak(uptime, VoiceGender.Female, 3);
-            int i = 2;
+            int warningRate = 2;
 
             while (true)
             {
@@ -62,7 +60,7 @@ namespace torrador
                     {
                         // The rate grows by one with each full-load warning and is capped at 10,
                         // the top of the synthesizer's -10 to 10 range.
-                        Speak(string.Concat("WARNING! You are working your CPU to the max! Slow it down turbo!"), VoiceGender.Male, Math.Min(i++, 10));
+                        Speak("WARNING! You are working your CPU to the max! Slow it down turbo!", VoiceGender.Male, Math.Min(warningRate++, 10));
                     }
                     else
                     {
