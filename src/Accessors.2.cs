@@ -196,7 +196,7 @@ public partial class Accessors
 		{
 			this.address = (nint)value;
 			// The narrowing conversions below go through converted, so it is refreshed together
-			// with address; ToIntPtr, ToPointer2 and ToBoolean read address directly.
+			// with address; ToIntPtr, ToPointer and ToBoolean read address directly.
 			this.converted = IntPtrAccessor.WrapIntPtr(this.address);
 		}
 
@@ -215,14 +215,14 @@ public partial class Accessors
 			return this.converted.ToInt16();
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
-			return this.converted.ToInt322();
+			return this.converted.ToInt32();
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
-			return this.converted.ToInt642();
+			return this.converted.ToInt64();
 		}
 
 		public override byte ToByte()
@@ -268,7 +268,7 @@ public partial class Accessors
 			return self.converted.ToUIntPtr();
 		}
 
-		public unsafe override void* ToPointer2()
+		public unsafe override void* ToPointer()
 		{
 			return ((IntPtr)this.address).ToPointer();
 		}
@@ -336,14 +336,14 @@ public partial class Accessors
 			return this.converted.ToInt16();
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
-			return this.converted.ToInt322();
+			return this.converted.ToInt32();
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
-			return this.converted.ToInt642();
+			return this.converted.ToInt64();
 		}
 
 		public override byte ToByte()
@@ -386,7 +386,7 @@ public partial class Accessors
 			return this.address;
 		}
 
-		public unsafe override void* ToPointer2()
+		public unsafe override void* ToPointer()
 		{
 			return ((UIntPtr)this.address).ToPointer();
 		}
@@ -489,9 +489,9 @@ public partial class Accessors
 			return this.underlying.ToUInt16();
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
-			return this.underlying.ToInt322();
+			return this.underlying.ToInt32();
 		}
 
 		public override uint ToUInt32()
@@ -499,9 +499,9 @@ public partial class Accessors
 			return this.underlying.ToUInt32();
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
-			return this.underlying.ToInt642();
+			return this.underlying.ToInt64();
 		}
 
 		public override ulong ToUInt64()
@@ -524,9 +524,9 @@ public partial class Accessors
 			EnumAccessor self = this;
 			if (System.IntPtr.Size != 4)
 			{
-				return new System.IntPtr(self.ToInt642());
+				return new System.IntPtr(self.ToInt64());
 			}
-			return new System.IntPtr(self.ToInt322());
+			return new System.IntPtr(self.ToInt32());
 		}
 
 		public override nuint ToUIntPtr()
@@ -658,12 +658,12 @@ public partial class Accessors
 			return Marshal.ReadInt16(this.Address);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return Marshal.ReadInt32(this.Address);
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return Marshal.ReadInt64(this.Address);
 		}

@@ -7,9 +7,9 @@ public partial class Accessors
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() ^ right.ToInt322());
+                return new Int32Value(left.ToInt32() ^ right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() ^ right.ToInt642());
+                return new Int64Value(left.ToInt64() ^ right.ToInt64());
             case TypeCode.Single:
                 // Float operands are never read: the result depends only on process bitness, NaN
                 // in a 32-bit process and 0 otherwise. The Or and And helpers do the same.
@@ -26,9 +26,9 @@ public partial class Accessors
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() | right.ToInt322());
+                return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() | right.ToInt642());
+                return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0f);
             case TypeCode.Double:
@@ -43,9 +43,9 @@ public partial class Accessors
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() & right.ToInt322());
+                return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() & right.ToInt642());
+                return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0f);
             case TypeCode.Double:
@@ -92,14 +92,14 @@ public partial class Accessors
             if (isUnsigned)
                 result = left.ToUInt64().CompareTo(right.ToUInt64());
             else
-                result = left.ToInt642().CompareTo(right.ToInt642());
+                result = left.ToInt64().CompareTo(right.ToInt64());
         }
         else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
         {
             if (isUnsigned)
                 result = left.ToUInt32().CompareTo(right.ToUInt32());
             else
-                result = left.ToInt322().CompareTo(right.ToInt322());
+                result = left.ToInt32().CompareTo(right.ToInt32());
         }
 
         // CompareTo only promises a sign, so the result is clamped to -1, 0 or 1.
@@ -116,9 +116,9 @@ public partial class Accessors
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(~value.ToInt322());
+                return new Int32Value(~value.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(~value.ToInt642());
+                return new Int64Value(~value.ToInt64());
 
             default: throw new InvalidOperationException();
         }
@@ -131,9 +131,9 @@ public partial class Accessors
             case TypeCode.Int32:
                 // In an unchecked context, negating int.MinValue gives int.MinValue back. The same
                 // holds for long.MinValue.
-                return new Int32Value(-value.ToInt322());
+                return new Int32Value(-value.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(-value.ToInt642());
+                return new Int64Value(-value.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(-value.ToSingle());
             case TypeCode.Double:
@@ -151,15 +151,15 @@ public partial class Accessors
                 // A right shift through uint fills with zeros, while the signed branch copies the
                 // sign bit. C# masks the shift count to 5 bits for Int32 and 6 bits for Int64.
                 if (isUnsigned)
-                    return new Int32Value((int)(value.ToUInt32() >> shift.ToInt322()));
+                    return new Int32Value((int)(value.ToUInt32() >> shift.ToInt32()));
                 else
-                    return new Int32Value(value.ToInt322() >> shift.ToInt322());
+                    return new Int32Value(value.ToInt32() >> shift.ToInt32());
 
             case TypeCode.Int64:
                 if (isUnsigned)
-                    return new Int64Value((long)(value.ToUInt64() >> shift.ToInt322()));
+                    return new Int64Value((long)(value.ToUInt64() >> shift.ToInt32()));
                 else
-                    return new Int64Value(value.ToInt642() >> shift.ToInt322());
+                    return new Int64Value(value.ToInt64() >> shift.ToInt32());
 
             default: throw new InvalidOperationException();
         }
@@ -171,10 +171,10 @@ public partial class Accessors
         {
             case TypeCode.Int32:
                 // The count is masked the same way, so 1 << 33 on Int32 yields 2.
-                return new Int32Value(value.ToInt322() << shift.ToInt322());
+                return new Int32Value(value.ToInt32() << shift.ToInt32());
 
             case TypeCode.Int64:
-                return new Int64Value(value.ToInt642() << shift.ToInt322());
+                return new Int64Value(value.ToInt64() << shift.ToInt32());
         }
 
         throw new InvalidOperationException();

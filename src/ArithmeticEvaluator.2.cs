@@ -7,9 +7,9 @@ public partial class ArithmeticEvaluator
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() ^ right.ToInt322());
+                return new Int32Value(left.ToInt32() ^ right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() ^ right.ToInt642());
+                return new Int64Value(left.ToInt64() ^ right.ToInt64());
             case TypeCode.Single:
                 // Neither operand is read. The result depends only on process bitness: NaN in a
                 // 32-bit process and zero in a 64-bit one. The Double case and the OR and AND
@@ -27,9 +27,9 @@ public partial class ArithmeticEvaluator
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() | right.ToInt322());
+                return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() | right.ToInt642());
+                return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0f);
             case TypeCode.Double:
@@ -44,9 +44,9 @@ public partial class ArithmeticEvaluator
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() & right.ToInt322());
+                return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() & right.ToInt642());
+                return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0f);
             case TypeCode.Double:
@@ -97,13 +97,13 @@ public partial class ArithmeticEvaluator
             // 0xFFFFFFFFFFFFFFFF with 1 and yields 1.
             result = unsignedCompare
                 ? left.ToUInt64().CompareTo(right.ToUInt64())
-                : left.ToInt642().CompareTo(right.ToInt642());
+                : left.ToInt64().CompareTo(right.ToInt64());
         }
         else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
         {
             result = unsignedCompare
                 ? left.ToUInt32().CompareTo(right.ToUInt32())
-                : left.ToInt322().CompareTo(right.ToInt322());
+                : left.ToInt32().CompareTo(right.ToInt32());
         }
         else
         {
@@ -130,9 +130,9 @@ public partial class ArithmeticEvaluator
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(~value.ToInt322());
+                return new Int32Value(~value.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(~value.ToInt642());
+                return new Int64Value(~value.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
@@ -143,9 +143,9 @@ public partial class ArithmeticEvaluator
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(-value.ToInt322());
+                return new Int32Value(-value.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(-value.ToInt642());
+                return new Int64Value(-value.ToInt64());
             case TypeCode.Single:
                 return new SingleValue(-value.ToSingle());
             case TypeCode.Double:
@@ -164,18 +164,18 @@ public partial class ArithmeticEvaluator
                 {
                     // Reinterpreting as unsigned fills with zeros, so -8 shifted by 1 gives
                     // 0x7FFFFFFC instead of -4.
-                    return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt322() & 31)));
+                    return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt32() & 31)));
                 }
                 // The count is masked to 0..31, so a shift of 33 moves by 1 and a shift of 32
                 // leaves the value unchanged.
-                return new Int32Value(value.ToInt322() >> (shift.ToInt322() & 31));
+                return new Int32Value(value.ToInt32() >> (shift.ToInt32() & 31));
             case TypeCode.Int64:
                 if (unsignedShift)
                 {
-                    return new Int64Value((long)(value.ToUInt64() >> (shift.ToInt322() & 63)));
+                    return new Int64Value((long)(value.ToUInt64() >> (shift.ToInt32() & 63)));
                 }
                 // The count is masked to 0..63 here and is always read as Int32.
-                return new Int64Value(value.ToInt642() >> (shift.ToInt322() & 63));
+                return new Int64Value(value.ToInt64() >> (shift.ToInt32() & 63));
             default:
                 throw new InvalidOperationException();
         }
@@ -186,9 +186,9 @@ public partial class ArithmeticEvaluator
         switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(value.ToInt322() << (shift.ToInt322() & 31));
+                return new Int32Value(value.ToInt32() << (shift.ToInt32() & 31));
             case TypeCode.Int64:
-                return new Int64Value(value.ToInt642() << (shift.ToInt322() & 63));
+                return new Int64Value(value.ToInt64() << (shift.ToInt32() & 63));
             default:
                 throw new InvalidOperationException();
         }

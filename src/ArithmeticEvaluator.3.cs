@@ -186,7 +186,7 @@ public partial class ArithmeticEvaluator
         /// </summary>
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -210,7 +210,7 @@ public partial class ArithmeticEvaluator
             return (ushort)shortValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return shortValue;
         }
@@ -252,7 +252,7 @@ public partial class ArithmeticEvaluator
 
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -278,7 +278,7 @@ public partial class ArithmeticEvaluator
             return ushortValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return ushortValue;
         }
@@ -315,14 +315,14 @@ public partial class ArithmeticEvaluator
 
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         /// <summary>
         /// True maps to 1 and false to 0, so booleans take part in integer arithmetic after
         /// AsPrimitive.
         /// </summary>
-        public override int ToInt322()
+        public override int ToInt32()
         {
             if (!boolValue)
             {
@@ -359,7 +359,7 @@ public partial class ArithmeticEvaluator
 
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -382,7 +382,7 @@ public partial class ArithmeticEvaluator
             return charValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return charValue;
         }
@@ -419,7 +419,7 @@ public partial class ArithmeticEvaluator
 
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -442,7 +442,7 @@ public partial class ArithmeticEvaluator
             return byteValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return byteValue;
         }
@@ -484,7 +484,7 @@ public partial class ArithmeticEvaluator
 
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -511,7 +511,7 @@ public partial class ArithmeticEvaluator
             return (ushort)sbyteValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return sbyteValue;
         }
@@ -551,7 +551,7 @@ public partial class ArithmeticEvaluator
         /// </summary>
         public override DataValue AsPrimitive()
         {
-            return new Int32Value(ToInt322());
+            return new Int32Value(ToInt32());
         }
 
         public override sbyte ToSByte()
@@ -574,7 +574,7 @@ public partial class ArithmeticEvaluator
             return (ushort)uintValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)uintValue;
         }
@@ -614,7 +614,7 @@ public partial class ArithmeticEvaluator
         /// </summary>
         public override DataValue AsPrimitive()
         {
-            return new Int64Value(ToInt642());
+            return new Int64Value(ToInt64());
         }
 
         public override sbyte ToSByte()
@@ -637,7 +637,7 @@ public partial class ArithmeticEvaluator
             return (ushort)ulongValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)ulongValue;
         }
@@ -647,7 +647,7 @@ public partial class ArithmeticEvaluator
             return (uint)ulongValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)ulongValue;
         }
@@ -794,14 +794,14 @@ public partial class ArithmeticEvaluator
             return inner.ToInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return inner.ToInt642();
+            return inner.ToInt64();
         }
 
         public override byte ToByte()
@@ -847,7 +847,7 @@ public partial class ArithmeticEvaluator
         /// <summary>
         /// Returns the raw address stored in the boxed Pointer, not the address held by inner.
         /// </summary>
-        public unsafe override void* ToPointer2()
+        public unsafe override void* ToPointer()
         {
             return pointer != null ? Pointer.Unbox(pointer) : null;
         }

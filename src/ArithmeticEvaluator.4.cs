@@ -234,14 +234,14 @@ public partial class ArithmeticEvaluator
             return inner.ToInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return inner.ToInt642();
+            return inner.ToInt64();
         }
 
         public override byte ToByte()
@@ -284,7 +284,7 @@ public partial class ArithmeticEvaluator
             return inner.ToUIntPtr();
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return pointer.ToPointer();
         }
@@ -354,14 +354,14 @@ public partial class ArithmeticEvaluator
             return inner.ToInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return inner.ToInt642();
+            return inner.ToInt64();
         }
 
         public override byte ToByte()
@@ -406,7 +406,7 @@ public partial class ArithmeticEvaluator
             return pointer;
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return pointer.ToPointer();
         }
@@ -507,9 +507,9 @@ public partial class ArithmeticEvaluator
             return inner.ToUInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
         public override uint ToUInt32()
@@ -517,9 +517,9 @@ public partial class ArithmeticEvaluator
             return inner.ToUInt32();
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
-            return inner.ToInt642();
+            return inner.ToInt64();
         }
 
         public override ulong ToUInt64()
@@ -546,11 +546,11 @@ public partial class ArithmeticEvaluator
             long value;
             if (IntPtr.Size != 4)
             {
-                value = ToInt642();
+                value = ToInt64();
             }
             else
             {
-                value = ToInt322();
+                value = ToInt32();
             }
             return new IntPtr(value);
         }
@@ -690,12 +690,12 @@ public partial class ArithmeticEvaluator
             return Marshal.ReadInt16(address);
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return Marshal.ReadInt32(address);
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return Marshal.ReadInt64(address);
         }

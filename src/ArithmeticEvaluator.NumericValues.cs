@@ -130,12 +130,12 @@ public partial class ArithmeticEvaluator
             return (short)int64Value;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)int64Value;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return int64Value;
         }
@@ -279,12 +279,12 @@ public partial class ArithmeticEvaluator
             return (short)singleValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)singleValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)singleValue;
         }
@@ -424,12 +424,12 @@ public partial class ArithmeticEvaluator
             return (short)doubleValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)doubleValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)doubleValue;
         }

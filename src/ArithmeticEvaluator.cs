@@ -13,11 +13,11 @@ public partial class ArithmeticEvaluator {
             // 0xFFFFFFFF, read as -1. With s set, it throws OverflowException instead.
             case TypeCode.Int32: return new Int32Value(x
                 ? (int)(s ? checked(d.ToUInt32() - e.ToUInt32()) : d.ToUInt32() - e.ToUInt32())
-                : (s ? checked(d.ToInt322() - e.ToInt322()) : d.ToInt322() - e.ToInt322()));
+                : (s ? checked(d.ToInt32() - e.ToInt32()) : d.ToInt32() - e.ToInt32()));
             case TypeCode.UInt32: {
                 var n = x
                     ? (int)(s ? checked(d.ToUInt32() - e.ToUInt32()) : d.ToUInt32() - e.ToUInt32())
-                    : (s ? checked(d.ToInt322() - e.ToInt322()) : d.ToInt322() - e.ToInt322());
+                    : (s ? checked(d.ToInt32() - e.ToInt32()) : d.ToInt32() - e.ToInt32());
                 // The operand that already has the common type code is taken as the pointer and
                 // supplies the element type. The other operand acts as the offset.
                 var pointer = (PointerValue)(d.GetTypeCode() != typeCode ? e : d);
@@ -26,11 +26,11 @@ public partial class ArithmeticEvaluator {
             }
             case TypeCode.Int64: return new Int64Value(x
                 ? (long)(s ? checked(d.ToUInt64() - e.ToUInt64()) : d.ToUInt64() - e.ToUInt64())
-                : (s ? checked(d.ToInt642() - e.ToInt642()) : d.ToInt642() - e.ToInt642()));
+                : (s ? checked(d.ToInt64() - e.ToInt64()) : d.ToInt64() - e.ToInt64()));
             case TypeCode.UInt64: {
                 var n = x
                     ? (long)(s ? checked(d.ToUInt64() - e.ToUInt64()) : d.ToUInt64() - e.ToUInt64())
-                    : (s ? checked(d.ToInt642() - e.ToInt642()) : d.ToInt642() - e.ToInt642());
+                    : (s ? checked(d.ToInt64() - e.ToInt64()) : d.ToInt64() - e.ToInt64());
                 var pointer = (PointerValue)(d.GetTypeCode() != typeCode ? e : d);
                 // In a 32-bit process, new IntPtr(long) throws OverflowException when the
                 // difference does not fit.
@@ -57,11 +57,11 @@ public partial class ArithmeticEvaluator {
             case TypeCode.Int32:
                 return new Int32Value(x
                     ? (int)(s ? checked(d.ToUInt32() * e.ToUInt32()) : d.ToUInt32() * e.ToUInt32())
-                    : (s ? checked(d.ToInt322() * e.ToInt322()) : d.ToInt322() * e.ToInt322()));
+                    : (s ? checked(d.ToInt32() * e.ToInt32()) : d.ToInt32() * e.ToInt32()));
             case TypeCode.Int64:
                 return new Int64Value(x
                     ? (long)(s ? checked(d.ToUInt64() * e.ToUInt64()) : d.ToUInt64() * e.ToUInt64())
-                    : (s ? checked(d.ToInt642() * e.ToInt642()) : d.ToInt642() * e.ToInt642()));
+                    : (s ? checked(d.ToInt64() * e.ToInt64()) : d.ToInt64() * e.ToInt64()));
             case TypeCode.Single: {
                 var left = (x ? d.ToUnsignedValue() : d).ToSingle();
                 var right = (x ? e.ToUnsignedValue() : e).ToSingle();
@@ -88,11 +88,11 @@ public partial class ArithmeticEvaluator {
             case TypeCode.Int32:
                 return new Int32Value(s
                     ? (int)(d.ToUInt32() / e.ToUInt32())
-                    : d.ToInt322() / e.ToInt322());
+                    : d.ToInt32() / e.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(s
                     ? (long)(d.ToUInt64() / e.ToUInt64())
-                    : d.ToInt642() / e.ToInt642());
+                    : d.ToInt64() / e.ToInt64());
             case TypeCode.Single: {
                 var left = (s ? d.ToUnsignedValue() : d).ToSingle();
                 var right = (s ? e.ToUnsignedValue() : e).ToSingle();
@@ -118,11 +118,11 @@ public partial class ArithmeticEvaluator {
                 // d, so -7 % 3 is -1.
                 return new Int32Value(s
                     ? (int)(d.ToUInt32() % e.ToUInt32())
-                    : d.ToInt322() % e.ToInt322());
+                    : d.ToInt32() % e.ToInt32());
             case TypeCode.Int64:
                 return new Int64Value(s
                     ? (long)(d.ToUInt64() % e.ToUInt64())
-                    : d.ToInt642() % e.ToInt642());
+                    : d.ToInt64() % e.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
