@@ -3,75 +3,75 @@ using System.Reflection;
 
 public partial class ArithmeticEvaluator {
     /// <summary>
-    /// Computes d - e on the common type. s turns on overflow checking, and x treats integer
-    /// operands as unsigned.
+    /// Computes left - right on the common type. checkOverflow turns on overflow checking, and
+    /// unsigned treats integer operands as unsigned.
     /// </summary>
-    private unsafe Operand Subtract(Operand d, Operand e, bool s, bool x) {
-        var typeCode = GetCommonTypeCode(d, e);
+    private unsafe Operand Subtract(Operand left, Operand right, bool checkOverflow, bool unsigned) {
+        var typeCode = GetCommonTypeCode(left, right);
         switch (typeCode) {
-            // With x set, the uint difference is cast back to int, so unchecked 1u - 2u gives
-            // 0xFFFFFFFF, read as -1. With s set, it throws OverflowException instead.
-            case TypeCode.Int32: return new Int32Value(x
-                ? (int)(s ? checked(d.ToUInt32() - e.ToUInt32()) : d.ToUInt32() - e.ToUInt32())
-                : (s ? checked(d.ToInt32() - e.ToInt32()) : d.ToInt32() - e.ToInt32()));
+            // With unsigned set, the uint difference is cast back to int, so unchecked 1u - 2u
+            // gives 0xFFFFFFFF, read as -1. With checkOverflow set, it throws OverflowException
+            // instead.
+            case TypeCode.Int32: return new Int32Value(unsigned
+                ? (int)(checkOverflow ? checked(left.ToUInt32() - right.ToUInt32()) : left.ToUInt32() - right.ToUInt32())
+                : (checkOverflow ? checked(left.ToInt32() - right.ToInt32()) : left.ToInt32() - right.ToInt32()));
             case TypeCode.UInt32: {
-                var n = x
-                    ? (int)(s ? checked(d.ToUInt32() - e.ToUInt32()) : d.ToUInt32() - e.ToUInt32())
-                    : (s ? checked(d.ToInt32() - e.ToInt32()) : d.ToInt32() - e.ToInt32());
+                var n = unsigned
+                    ? (int)(checkOverflow ? checked(left.ToUInt32() - right.ToUInt32()) : left.ToUInt32() - right.ToUInt32())
+                    : (checkOverflow ? checked(left.ToInt32() - right.ToInt32()) : left.ToInt32() - right.ToInt32());
                 // The operand that already has the common type code is taken as the pointer and
                 // supplies the element type. The other operand acts as the offset.
-                var pointer = (PointerValue)(d.GetTypeCode() != typeCode ? e : d);
+                var pointer = (PointerValue)(left.GetTypeCode() != typeCode ? right : left);
                 var ptr = new IntPtr(n);
                 return new PointerValue(Pointer.Box(ptr.ToPointer(), pointer.GetValueType()), pointer.GetValueType());
             }
-            case TypeCode.Int64: return new Int64Value(x
-                ? (long)(s ? checked(d.ToUInt64() - e.ToUInt64()) : d.ToUInt64() - e.ToUInt64())
-                : (s ? checked(d.ToInt64() - e.ToInt64()) : d.ToInt64() - e.ToInt64()));
+            case TypeCode.Int64: return new Int64Value(unsigned
+                ? (long)(checkOverflow ? checked(left.ToUInt64() - right.ToUInt64()) : left.ToUInt64() - right.ToUInt64())
+                : (checkOverflow ? checked(left.ToInt64() - right.ToInt64()) : left.ToInt64() - right.ToInt64()));
             case TypeCode.UInt64: {
-                var n = x
-                    ? (long)(s ? checked(d.ToUInt64() - e.ToUInt64()) : d.ToUInt64() - e.ToUInt64())
-                    : (s ? checked(d.ToInt64() - e.ToInt64()) : d.ToInt64() - e.ToInt64());
-                var pointer = (PointerValue)(d.GetTypeCode() != typeCode ? e : d);
+                var n = unsigned
+                    ? (long)(checkOverflow ? checked(left.ToUInt64() - right.ToUInt64()) : left.ToUInt64() - right.ToUInt64())
+                    : (checkOverflow ? checked(left.ToInt64() - right.ToInt64()) : left.ToInt64() - right.ToInt64());
+                var pointer = (PointerValue)(left.GetTypeCode() != typeCode ? right : left);
                 // In a 32-bit process, new IntPtr(long) throws OverflowException when the
                 // difference does not fit.
                 var ptr = new IntPtr(n);
                 return new PointerValue(Pointer.Box(ptr.ToPointer(), pointer.GetValueType()), pointer.GetValueType());
             }
             case TypeCode.Single: {
-                var left = (x ? d.ToUnsignedValue() : d).ToSingle();
-                var right = (x ? e.ToUnsignedValue() : e).ToSingle();
-                return new SingleValue(left - right);
+                var leftValue = (unsigned ? left.ToUnsignedValue() : left).ToSingle();
+                var rightValue = (unsigned ? right.ToUnsignedValue() : right).ToSingle();
+                return new SingleValue(leftValue - rightValue);
             }
             case TypeCode.Double: {
-                var left = (x ? d.ToUnsignedValue() : d).ToDouble();
-                var right = (x ? e.ToUnsignedValue() : e).ToDouble();
-                return new DoubleValue(left - right);
+                var leftValue = (unsigned ? left.ToUnsignedValue() : left).ToDouble();
+                var rightValue = (unsigned ? right.ToUnsignedValue() : right).ToDouble();
+                return new DoubleValue(leftValue - rightValue);
             }
             default:
                 throw new InvalidOperationException();
         }
     }
 
-    private Operand Multiply(Operand d, Operand e, bool s, bool x) {
-        switch (GetCommonTypeCode(d, e)) {
+    private Operand Multiply(Operand left, Operand right, bool checkOverflow, bool unsigned) {
+        switch (GetCommonTypeCode(left, right)) {
             case TypeCode.Int32:
-                return new Int32Value(x
-                    ? (int)(s ? checked(d.ToUInt32() * e.ToUInt32()) : d.ToUInt32() * e.ToUInt32())
-                    : (s ? checked(d.ToInt32() * e.ToInt32()) : d.ToInt32() * e.ToInt32()));
+                return new Int32Value(unsigned
+                    ? (int)(checkOverflow ? checked(left.ToUInt32() * right.ToUInt32()) : left.ToUInt32() * right.ToUInt32())
+                    : (checkOverflow ? checked(left.ToInt32() * right.ToInt32()) : left.ToInt32() * right.ToInt32()));
             case TypeCode.Int64:
-                return new Int64Value(x
-                    ? (long)(s ? checked(d.ToUInt64() * e.ToUInt64()) : d.ToUInt64() * e.ToUInt64())
-                    : (s ? checked(d.ToInt64() * e.ToInt64()) : d.ToInt64() * e.ToInt64()));
+                return new Int64Value(unsigned
+                    ? (long)(checkOverflow ? checked(left.ToUInt64() * right.ToUInt64()) : left.ToUInt64() * right.ToUInt64())
+                    : (checkOverflow ? checked(left.ToInt64() * right.ToInt64()) : left.ToInt64() * right.ToInt64()));
             case TypeCode.Single: {
-                var left = (x ? d.ToUnsignedValue() : d).ToSingle();
-                var right = (x ? e.ToUnsignedValue() : e).ToSingle();
-                float product = left * right;
-                return new SingleValue(product);
+                var leftValue = (unsigned ? left.ToUnsignedValue() : left).ToSingle();
+                var rightValue = (unsigned ? right.ToUnsignedValue() : right).ToSingle();
+                return new SingleValue(leftValue * rightValue);
             }
             case TypeCode.Double: {
-                var left = (x ? d.ToUnsignedValue() : d).ToDouble();
-                var right = (x ? e.ToUnsignedValue() : e).ToDouble();
-                return new DoubleValue(left * right);
+                var leftValue = (unsigned ? left.ToUnsignedValue() : left).ToDouble();
+                var rightValue = (unsigned ? right.ToUnsignedValue() : right).ToDouble();
+                return new DoubleValue(leftValue * rightValue);
             }
             default:
                 throw new InvalidOperationException();
@@ -79,29 +79,29 @@ public partial class ArithmeticEvaluator {
     }
 
     /// <summary>
-    /// Here s selects unsigned operands, and there is no overflow flag.
+    /// Here there is no overflow flag; unsigned alone selects how operands are read.
     /// </summary>
-    private Operand Divide(Operand d, Operand e, bool s) {
-        switch (GetCommonTypeCode(d, e)) {
+    private Operand Divide(Operand left, Operand right, bool unsigned) {
+        switch (GetCommonTypeCode(left, right)) {
             // Integer division by zero throws DivideByZeroException, and signed int.MinValue / -1
             // throws OverflowException. The floating cases give infinity or NaN instead.
             case TypeCode.Int32:
-                return new Int32Value(s
-                    ? (int)(d.ToUInt32() / e.ToUInt32())
-                    : d.ToInt32() / e.ToInt32());
+                return new Int32Value(unsigned
+                    ? (int)(left.ToUInt32() / right.ToUInt32())
+                    : left.ToInt32() / right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(s
-                    ? (long)(d.ToUInt64() / e.ToUInt64())
-                    : d.ToInt64() / e.ToInt64());
+                return new Int64Value(unsigned
+                    ? (long)(left.ToUInt64() / right.ToUInt64())
+                    : left.ToInt64() / right.ToInt64());
             case TypeCode.Single: {
-                var left = (s ? d.ToUnsignedValue() : d).ToSingle();
-                var right = (s ? e.ToUnsignedValue() : e).ToSingle();
-                return new SingleValue(left / right);
+                var leftValue = (unsigned ? left.ToUnsignedValue() : left).ToSingle();
+                var rightValue = (unsigned ? right.ToUnsignedValue() : right).ToSingle();
+                return new SingleValue(leftValue / rightValue);
             }
             case TypeCode.Double: {
-                var left = (s ? d.ToUnsignedValue() : d).ToDouble();
-                var right = (s ? e.ToUnsignedValue() : e).ToDouble();
-                return new DoubleValue(left / right);
+                var leftValue = (unsigned ? left.ToUnsignedValue() : left).ToDouble();
+                var rightValue = (unsigned ? right.ToUnsignedValue() : right).ToDouble();
+                return new DoubleValue(leftValue / rightValue);
             }
             default:
                 throw new InvalidOperationException();
@@ -109,20 +109,20 @@ public partial class ArithmeticEvaluator {
     }
 
     /// <summary>
-    /// Only d's type code picks the width, so e is converted to that width.
+    /// Only left's type code picks the width, so right is converted to that width.
     /// </summary>
-    private Operand Remainder(Operand d, Operand e, bool s) {
-        switch (d.GetTypeCode()) {
+    private Operand Remainder(Operand left, Operand right, bool unsigned) {
+        switch (left.GetTypeCode()) {
             case TypeCode.Int32:
                 // A zero divisor throws DivideByZeroException. The signed result takes the sign of
-                // d, so -7 % 3 is -1.
-                return new Int32Value(s
-                    ? (int)(d.ToUInt32() % e.ToUInt32())
-                    : d.ToInt32() % e.ToInt32());
+                // left, so -7 % 3 is -1.
+                return new Int32Value(unsigned
+                    ? (int)(left.ToUInt32() % right.ToUInt32())
+                    : left.ToInt32() % right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(s
-                    ? (long)(d.ToUInt64() % e.ToUInt64())
-                    : d.ToInt64() % e.ToInt64());
+                return new Int64Value(unsigned
+                    ? (long)(left.ToUInt64() % right.ToUInt64())
+                    : left.ToInt64() % right.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
