@@ -273,9 +273,9 @@ public partial class Accessors
 			return ((IntPtr)this.address).ToPointer();
 		}
 
-		public override object ConvertTo(Type targetType, bool flag)
+		public override object ConvertTo(Type targetType, bool unsigned)
 		{
-			return this.converted.ConvertTo(targetType, flag);
+			return this.converted.ConvertTo(targetType, unsigned);
 		}
 	}
 
@@ -391,9 +391,9 @@ public partial class Accessors
 			return ((UIntPtr)this.address).ToPointer();
 		}
 
-		public override object ConvertTo(Type targetType, bool flag)
+		public override object ConvertTo(Type targetType, bool unsigned)
 		{
-			return this.converted.ConvertTo(targetType, flag);
+			return this.converted.ConvertTo(targetType, unsigned);
 		}
 	}
 
@@ -539,9 +539,9 @@ public partial class Accessors
 			return new System.UIntPtr(self.ToUInt32());
 		}
 
-		public override object ConvertTo(Type targetType, bool flag)
+		public override object ConvertTo(Type targetType, bool unsigned)
 		{
-			return this.underlying.ConvertTo(targetType, flag);
+			return this.underlying.ConvertTo(targetType, unsigned);
 		}
 	}
 

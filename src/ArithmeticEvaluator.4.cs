@@ -289,9 +289,9 @@ public partial class ArithmeticEvaluator
             return pointer.ToPointer();
         }
 
-        public override object ConvertTo(Type type, bool checkOverflow)
+        public override object ConvertTo(Type type, bool unsigned)
         {
-            return inner.ConvertTo(type, checkOverflow);
+            return inner.ConvertTo(type, unsigned);
         }
     }
 
@@ -411,9 +411,9 @@ public partial class ArithmeticEvaluator
             return pointer.ToPointer();
         }
 
-        public override object ConvertTo(Type type, bool checkOverflow)
+        public override object ConvertTo(Type type, bool unsigned)
         {
-            return inner.ConvertTo(type, checkOverflow);
+            return inner.ConvertTo(type, unsigned);
         }
     }
 
@@ -569,9 +569,9 @@ public partial class ArithmeticEvaluator
             return new UIntPtr(value);
         }
 
-        public override object ConvertTo(Type type, bool checkOverflow)
+        public override object ConvertTo(Type type, bool unsigned)
         {
-            return inner.ConvertTo(type, checkOverflow);
+            return inner.ConvertTo(type, unsigned);
         }
     }
 
