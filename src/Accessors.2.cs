@@ -545,13 +545,13 @@ public partial class Accessors
 		}
 	}
 
-	private sealed partial class PointerValue2 : AccessorBase
+	private sealed partial class RawPointerValue : AccessorBase
 	{
 		private nint Address;
 
 		private Type targetType;
 
-		public PointerValue2(nint address, Type targetType)
+		public RawPointerValue(nint address, Type targetType)
 		{
 			this.Address = address;
 			this.targetType = targetType;
@@ -571,8 +571,8 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			PointerValue2 self = this;
-			return new PointerValue2(self.Address, self.targetType);
+			RawPointerValue self = this;
+			return new RawPointerValue(self.Address, self.targetType);
 		}
 
 		public override object GetValue()

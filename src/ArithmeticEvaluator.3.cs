@@ -858,7 +858,7 @@ public partial class ArithmeticEvaluator
         }
     }
 
-    private sealed partial class ObjectValue2 : DataValue
+    private sealed partial class ValueTypeValue : DataValue
     {
         /// <summary>
         /// Accepts only boxed value types or null.
@@ -875,7 +875,7 @@ public partial class ArithmeticEvaluator
         /// </summary>
         public override Operand Clone()
         {
-            return new ObjectValue2(boxed);
+            return new ValueTypeValue(boxed);
         }
 
         public override object GetValue()

@@ -575,12 +575,12 @@ public partial class ArithmeticEvaluator
         }
     }
 
-    private sealed partial class MethodPointerValue : ObjectSlotBase
+    private sealed partial class RawPointerValue : ObjectSlotBase
     {
         private IntPtr address;
         private Type elementType;
 
-        public MethodPointerValue(IntPtr address, Type elementType)
+        public RawPointerValue(IntPtr address, Type elementType)
         {
             this.address = address;
             this.elementType = elementType;
@@ -601,7 +601,7 @@ public partial class ArithmeticEvaluator
 
         public override Operand Clone()
         {
-            return new MethodPointerValue(address, elementType);
+            return new RawPointerValue(address, elementType);
         }
 
         public override object GetValue()
