@@ -10,8 +10,7 @@ public partial class Accessors
     {
         public override ValueSlot Clone()
         {
-            ComposedValue self = this;
-            return new ComposedValue(self.first, self.second);
+            return new ComposedValue(this.first, this.second);
         }
 
         public override object GetValue()
@@ -44,9 +43,7 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			FieldInfo fieldInfo = this.field;
-			object target = this.instance;
-			return new FieldAccess(fieldInfo, target);
+			return new FieldAccess(this.field, this.instance);
 		}
 
 		public override object GetValue()
@@ -81,10 +78,9 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			ArrayElementAccessor self = this;
 			// The copy refers to the same array, so writes through either accessor reach the same
 			// element.
-			return new ArrayElementAccessor(self.array, self.index);
+			return new ArrayElementAccessor(this.array, this.index);
 		}
 
 		public override object GetValue()
@@ -128,8 +124,7 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			MethodAccessor self = this;
-			return new MethodAccessor(self.method);
+			return new MethodAccessor(this.method);
 		}
 
 		public override object GetValue()
@@ -149,10 +144,9 @@ public partial class Accessors
 
 		public override nint ToIntPtr()
 		{
-			MethodAccessor self = this;
 			// Gives the native entry point of the method. A null method throws here, and ToBoolean
 			// is the way to test for that first.
-			return self.method.MethodHandle.GetFunctionPointer();
+			return this.method.MethodHandle.GetFunctionPointer();
 		}
 	}
 
@@ -164,10 +158,9 @@ public partial class Accessors
 
 		private static ValueSlot WrapIntPtr(IntPtr pointer)
 		{
-			int num = IntPtr.Size;
 			// Width follows the process: a 32-bit pointer becomes an Int32Value and a 64-bit
 			// pointer an Int64Value.
-			return (num != 4) ? (ValueSlot)new Int64Value(pointer.ToInt64()) : new Int32Value(pointer.ToInt32());
+			return IntPtr.Size != 4 ? new Int64Value(pointer.ToInt64()) : new Int32Value(pointer.ToInt32());
 		}
 
 		public override Type GetClrType()
@@ -182,14 +175,12 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			IntPtrAccessor self = this;
-			return new IntPtrAccessor(self.address);
+			return new IntPtrAccessor(this.address);
 		}
 
 		public override object GetValue()
 		{
-			IntPtrAccessor self = this;
-			return self.address;
+			return this.address;
 		}
 
 		public override void SetValue(object value)
@@ -242,8 +233,7 @@ public partial class Accessors
 
 		public override ulong ToUInt64()
 		{
-			IntPtrAccessor self = this;
-			return self.converted.ToUInt64();
+			return this.converted.ToUInt64();
 		}
 
 		public override float ToSingle()
@@ -253,8 +243,7 @@ public partial class Accessors
 
 		public override double ToDouble()
 		{
-			IntPtrAccessor self = this;
-			return self.converted.ToDouble();
+			return this.converted.ToDouble();
 		}
 
 		public override nint ToIntPtr()
@@ -264,13 +253,12 @@ public partial class Accessors
 
 		public override nuint ToUIntPtr()
 		{
-			IntPtrAccessor self = this;
-			return self.converted.ToUIntPtr();
+			return this.converted.ToUIntPtr();
 		}
 
 		public unsafe override void* ToPointer()
 		{
-			return ((IntPtr)this.address).ToPointer();
+			return this.address.ToPointer();
 		}
 
 		public override object ConvertTo(Type targetType, bool unsigned)
@@ -297,14 +285,12 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			UIntPtrAccessor self = this;
-			return new UIntPtrAccessor(self.address);
+			return new UIntPtrAccessor(this.address);
 		}
 
 		public override object GetValue()
 		{
-			UIntPtrAccessor self = this;
-			return self.address;
+			return this.address;
 		}
 
 		public override void SetValue(object value)
@@ -318,7 +304,7 @@ public partial class Accessors
 			// Both branches reinterpret as signed, so on a 32-bit process 0xFFFFFFFF becomes
 			// Int32Value(-1), and on a 64-bit process values above long.MaxValue come out
 			// negative.
-			return (IntPtr.Size != 4) ? ((ValueSlot)(new Int64Value((long)pointer.ToUInt64()))) : ((ValueSlot)(new Int32Value((int)pointer.ToUInt32())));
+			return IntPtr.Size != 4 ? new Int64Value((long)pointer.ToUInt64()) : new Int32Value((int)pointer.ToUInt32());
 		}
 
 		public override bool ToBoolean()
@@ -388,7 +374,7 @@ public partial class Accessors
 
 		public unsafe override void* ToPointer()
 		{
-			return ((UIntPtr)this.address).ToPointer();
+			return this.address.ToPointer();
 		}
 
 		public override object ConvertTo(Type targetType, bool unsigned)
@@ -436,8 +422,7 @@ public partial class Accessors
 
 		public override Type GetClrType()
 		{
-			EnumAccessor self = this;
-			return self.enumValue.GetType();
+			return this.enumValue.GetType();
 		}
 
 		public override TypeCode GetTypeCode()
@@ -447,8 +432,7 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			EnumAccessor self = this;
-			return new EnumAccessor(self.enumValue);
+			return new EnumAccessor(this.enumValue);
 		}
 
 		public override object GetValue()
@@ -521,22 +505,20 @@ public partial class Accessors
 
 		public override nint ToIntPtr()
 		{
-			EnumAccessor self = this;
 			if (System.IntPtr.Size != 4)
 			{
-				return new System.IntPtr(self.ToInt64());
+				return new System.IntPtr(this.ToInt64());
 			}
-			return new System.IntPtr(self.ToInt32());
+			return new System.IntPtr(this.ToInt32());
 		}
 
 		public override nuint ToUIntPtr()
 		{
-			EnumAccessor self = this;
 			if (System.IntPtr.Size != 4)
 			{
-				return new System.UIntPtr(self.ToUInt64());
+				return new System.UIntPtr(this.ToUInt64());
 			}
-			return new System.UIntPtr(self.ToUInt32());
+			return new System.UIntPtr(this.ToUInt32());
 		}
 
 		public override object ConvertTo(Type targetType, bool unsigned)
@@ -571,8 +553,7 @@ public partial class Accessors
 
 		public override ValueSlot Clone()
 		{
-			RawPointerValue self = this;
-			return new RawPointerValue(self.Address, self.targetType);
+			return new RawPointerValue(this.Address, this.targetType);
 		}
 
 		public override object GetValue()

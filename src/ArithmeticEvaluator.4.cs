@@ -108,10 +108,7 @@ public partial class ArithmeticEvaluator
         /// </summary>
         public override UIntPtr ToUIntPtr()
         {
-            Type[] parameterTypes = new Type[2];
-            parameterTypes[0] = array.GetType();
-            parameterTypes[1] = typeof(int);
-            DynamicMethod method = new DynamicMethod("", typeof(UIntPtr), parameterTypes, typeof(ArithmeticEvaluator).Module, true);
+            DynamicMethod method = new DynamicMethod("", typeof(UIntPtr), new Type[] { array.GetType(), typeof(int) }, typeof(ArithmeticEvaluator).Module, true);
             ILGenerator il = method.GetILGenerator();
             il.Emit(OpCodes.Ldarg, 0);
             il.Emit(OpCodes.Ldarg, 1);
@@ -123,10 +120,7 @@ public partial class ArithmeticEvaluator
             // returned as UIntPtr.
             il.Emit(OpCodes.Conv_U);
             il.Emit(OpCodes.Ret);
-            object[] arguments = new object[2];
-            arguments[0] = array;
-            arguments[1] = index;
-            return (UIntPtr)method.Invoke(null, arguments);
+            return (UIntPtr)method.Invoke(null, new object[] { array, index });
         }
     }
 
