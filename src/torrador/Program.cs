@@ -75,7 +75,7 @@ namespace torrador
                     Speak(ramMessage, VoiceGender.Male, 3);
                 }
 
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
 
 
 
